@@ -16,7 +16,7 @@ internal partial class Module1
     /// <summary>
     /// Closes the connection of gSvr, which may still be null.
     /// </summary>
-    internal static void ha()
+    internal static void CloseConnection()
     {
         if (GlobalObjects.gSvr != null)
         {

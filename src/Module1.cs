@@ -6,11 +6,11 @@ internal partial class Module1
     public static extern unsafe sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
 
     /// <summary>
-    /// Always returns 0, whatever ha() does.
+    /// Always returns 0, whatever CloseConnection() does.
     /// </summary>
     internal static int SQLServerDisconnect()
     {
-        ha();
+        CloseConnection();
         return 0;
     }
 
@@ -50,7 +50,7 @@ internal partial class Module1
         }
         catch (System.Exception ex)
         {
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 2);
             return 1;
         }
@@ -107,7 +107,7 @@ internal partial class Module1
         catch (Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -137,7 +137,7 @@ internal partial class Module1
         catch (System.Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -159,7 +159,7 @@ internal partial class Module1
         catch (System.Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -217,7 +217,7 @@ internal partial class Module1
         catch (System.Exception ex3)
         {
             ex = ex3;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -245,7 +245,7 @@ internal partial class Module1
         catch (System.Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -266,7 +266,7 @@ internal partial class Module1
         catch (System.Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -297,7 +297,7 @@ internal partial class Module1
         catch (System.Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -323,7 +323,7 @@ internal partial class Module1
             catch (System.Exception ex2)
             {
                 ex = ex2;
-                ha();
+                CloseConnection();
                 SMOErrorHandler(ex, 1);
                 return 1;
             }
@@ -363,7 +363,7 @@ internal partial class Module1
         catch (System.Exception ex2)
         {
             ex = ex2;
-            ha();
+            CloseConnection();
             SMOErrorHandler(ex, 1);
             return 1;
         }
@@ -389,7 +389,7 @@ internal partial class Module1
             catch (System.Exception ex2)
             {
                 ex = ex2;
-                ha();
+                CloseConnection();
                 SMOErrorHandler(ex, 1);
                 return 1;
             }
@@ -402,8 +402,8 @@ internal partial class Module1
     {
         try
         {
-            // Unlike the other methods, this one does not call ha() on failure. It only reports
-            // the error and returns 1.
+            // Unlike the other methods, this one does not call CloseConnection() on failure. It
+            // only reports the error and returns 1.
             SQLServerInitInMsqladm();
             return 0;
         }
