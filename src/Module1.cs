@@ -61,8 +61,8 @@ internal partial class Module1
         int num = 0;
         foreach (Microsoft.SqlServer.Management.Smo.Database database in GlobalObjects.gSvr.Databases)
         {
-            IntPtr intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(database.Name.ToString());
-            sbyte* ptr = (sbyte*)(void*)intPtr;
+            IntPtr intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(database.Name);
+            sbyte* ptr = (sbyte*)intPtr;
             sbyte* ptr2 = szDatabaseName;
             // Compares the two null-terminated ANSI strings byte by byte. The loop stops at the
             // first differing byte or at the end of szDatabaseName, so the match is exact and
@@ -90,12 +90,11 @@ internal partial class Module1
 
     internal static unsafe int SQLServerDatabaseDelete(sbyte* szDatabaseName)
     {
-        bool flag = true;
         Exception ex = null;
         try
         {
             GlobalObjects.gSvr.Databases.Refresh();
-            if (GlobalObjects.gSvr.Databases.Contains(new string(szDatabaseName)) == flag)
+            if (GlobalObjects.gSvr.Databases.Contains(new string(szDatabaseName)))
             {
                 // KillDatabase ends open connections to the database before dropping it. A missing
                 // database is skipped and still counts as success.
@@ -167,7 +166,6 @@ internal partial class Module1
 
     internal static unsafe int SQLServerLoginDelete(sbyte* szLoginName)
     {
-        var tableExtenders = new System.Data.DataTable();
         Microsoft.SqlServer.Management.Smo.Login login = null;
         Exception ex = null;
         try
@@ -178,12 +176,11 @@ internal partial class Module1
                 int num = 0;
                 foreach (Microsoft.SqlServer.Management.Smo.Database database in GlobalObjects.gSvr.Databases)
                 {
-                    tableExtenders = new System.Data.DataTable();
-                    tableExtenders = database.EnumLoginMappings();
-                    foreach (System.Data.DataRow dr in tableExtenders.Rows)
+                    System.Data.DataTable loginMappings = database.EnumLoginMappings();
+                    foreach (System.Data.DataRow dr in loginMappings.Rows)
                     {
                         IntPtr intPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(dr["LoginName"].ToString());
-                        sbyte* ptr = (sbyte*)(void*)intPtr;
+                        sbyte* ptr = (sbyte*)intPtr;
                         sbyte* ptr2 = szLoginName;
                         // This uses the same exact byte comparison as the table check. Every
                         // database mapping a user to this login adds one to num.
@@ -232,14 +229,13 @@ internal partial class Module1
         {
             database = new Microsoft.SqlServer.Management.Smo.Database(GlobalObjects.gSvr, new string(szDatabaseName));
             database.Refresh();
-            ptr = (sbyte*)(void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(database.Owner.ToString());
+            ptr = (sbyte*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(database.Owner);
             // strncpy writes no terminator when the source is 128 bytes or longer, so the next
             // line forces one. szOwner must hold at least 128 bytes. A 200-character owner comes
             // back as its first 127 characters plus a zero.
             strncpy(szOwner, ptr, 128);
             szOwner[127] = 0;
-            IntPtr hglobal = new IntPtr((void*)ptr);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(hglobal);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)ptr);
             return 0;
         }
         catch (System.Exception ex2)
